@@ -195,7 +195,7 @@ public sealed class FileReceiver : IDisposable
             {
                 await job.ReceiveEntriesAsync(input, reader, ct).ConfigureAwait(false);
                 await job.ReplyResultAsync(net, ct).ConfigureAwait(false);
-                Raise(job.Update(job.HasErrors ? ReceiveState.Failed : ReceiveState.Completed, job.Summary()));
+                Raise(job.Update(job.HasErrors ? ReceiveState.CompletedWithErrors : ReceiveState.Completed, job.Summary()));
             }
             catch (Exception ex)
             {
@@ -630,15 +630,8 @@ public sealed class FileReceiver : IDisposable
                     // Written under a temporary name and moved into place only after the checksum
                     // matches, so a broken transfer never leaves a wrong file under the real name.
                     _partial = target + ".pclink-part";
-                    file = new FileStream(_partial, new FileStreamOptions
-                    {
-                        Mode = FileMode.Create,
-                        Access = FileAccess.Write,
-                        Share = FileShare.None,
-                        Options = FileOptions.SequentialScan | FileOptions.Asynchronous,
-                        BufferSize = 0,
-                        PreallocationSize = length,
-                    });
+                    file = new FileStream(_partial, FileMode.Create, FileAccess.Write, FileShare.None,
+                        1, FileOptions.SequentialScan | FileOptions.Asynchronous);
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {

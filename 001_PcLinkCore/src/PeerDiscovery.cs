@@ -139,9 +139,8 @@ public sealed class PeerTable
 /// laptop with Wi-Fi, Ethernet and a cable into another laptop announces itself on all three — and
 /// the far end hears it as three separate endpoints.
 ///
-/// The receive loop projects the beacon onto the interface the packet came <i>in</i>, with
-/// <c>IP_PKTINFO</c>. That is what files a peer you heard on the cable under the cable address
-/// rather than the Wi-Fi one.
+/// The receive loop projects the beacon onto the local address on the sender's subnet. That is
+/// what files a peer you heard on the cable under the cable address rather than the Wi-Fi one.
 /// </summary>
 public sealed class PeerDiscovery : IDisposable
 {
@@ -179,8 +178,6 @@ public sealed class PeerDiscovery : IDisposable
         try
         {
             socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            // So the projection ("which interface did this come in on?") comes with every packet.
-            socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.PacketInformation, true);
             socket.Bind(new IPEndPoint(IPAddress.Any, _udpPort));
         }
         catch
@@ -261,12 +258,12 @@ public sealed class PeerDiscovery : IDisposable
 
         while (!ct.IsCancellationRequested)
         {
-            SocketReceiveMessageFromResult result;
+            SocketReceiveFromResult result;
             try
             {
                 // The same endpoint object is passed each time; the sender comes back in the
-                // result, not in the argument.
-                result = await socket.ReceiveMessageFromAsync(buffer, SocketFlags.None, from, ct).ConfigureAwait(false);
+                // result, not in the argument. Dispose ends a pending receive.
+                result = await socket.ReceiveFromAsync(new ArraySegment<byte>(buffer), SocketFlags.None, from).ConfigureAwait(false);
             }
             catch (OperationCanceledException) { break; }
             catch (ObjectDisposedException) { break; }
@@ -279,7 +276,8 @@ public sealed class PeerDiscovery : IDisposable
 
             // Keeps addresses in IPv4 form so the same peer always produces the same table key.
             var remoteAddress = remote.Address.IsIPv4MappedToIPv6 ? remote.Address.MapToIPv4() : remote.Address;
-            var interfaceIndex = result.PacketInformation.Interface;
+            // ReceiveFrom does not say which interface the packet came in on; 0 matches by subnet.
+            var interfaceIndex = 0;
 
             var local = NetworkInfo.FindLocalFor(remoteAddress, _locals, interfaceIndex);
             if (local is null)

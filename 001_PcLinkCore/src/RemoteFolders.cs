@@ -84,7 +84,7 @@ public static class RemoteFolders
     private static Task<ClientSession> Open(IPEndPoint remote, IPAddress? local,
         string senderName, Command command, string folder, CancellationToken ct)
         => ClientSession.OpenAsync(remote, local,
-            new Hello(senderName, 0, 0, command, folder), ct);
+            new Hello(senderName, 0, 0, command, folder, TransferMode.Copy), ct);
 
     /// <summary>
     /// Relative folders use '/' and the root is the empty string, so Combine("", "a") gives "a" and

@@ -32,7 +32,7 @@ public static class UpdateCheck
             response.EnsureSuccessStatusCode();
 
             // 長さを言わない答えも来る。書いた量を決めて読む。
-            await using var stream = await response.Content.ReadAsStreamAsync(cts.Token);
+            using var stream = await response.Content.ReadAsStreamAsync(cts.Token);
             using var buffer = new MemoryStream();
             var chunk = new byte[8 * 1024];
             int read;
