@@ -17,9 +17,9 @@ internal sealed class AboutDialog : Form
     private readonly PictureBox _logo = new();
     private readonly Label _status = new();
     private readonly DarkButton _checkButton = new("最新版を確認", ButtonKind.Outline, 36,
-        fontSize: 13, cornerRadius: 8, leftPadding: 16);
-    private readonly DarkButton _closeButton = new("閉じる", ButtonKind.Filled, 36, fontSize: 13,
-        cornerRadius: 8, leftPadding: 26);
+        fontPx: 13, radius: 8, padX: 16);
+    private readonly DarkButton _closeButton = new("閉じる", ButtonKind.Filled, 36, fontPx: 13,
+        radius: 8, padX: 26);
     /// <summary>
     /// Cancelled when the form closes, which stops an update check that is still running.
     /// </summary>
@@ -300,8 +300,8 @@ internal sealed class AboutDialog : Form
     private void SetStatus(string text, Tone tone)
     {
         _status.Text = text;
-        // The Default tone uses soft text instead of a tone colour.
-        _status.ForeColor = tone == Tone.Default ? Theme.TextSoft : ToneColors.Of(tone);
+        // The Muted tone uses soft text instead of a tone colour.
+        _status.ForeColor = tone == Tone.Muted ? Theme.TextSoft : ToneColors.Of(tone);
     }
 
     private static void OpenUrl(string url, AboutDialog? dialog)

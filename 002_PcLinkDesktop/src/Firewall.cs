@@ -51,15 +51,15 @@ internal static class Firewall
                 // プライベートとパブリックの両方を含む許可規則があれば足りる
                 var profiles = (int)rule.Profiles;
                 // A rule with only one of the two profiles does not count, so the state stays
-                // Incomplete on the other network type.
+                // Missing on the other network type.
                 if ((profiles & ProfilePublic) != 0 && (profiles & ProfilePrivate) != 0)
                     enabled = true;
             }
 
             // 拒否規則があれば、許可の規則があっても拒否として扱う
             if (blocked) return FirewallState.Blocked;
-            // Having no rule at all also gives Incomplete, not Unknown.
-            return enabled ? FirewallState.Ok : FirewallState.Incomplete;
+            // Having no rule at all also gives Missing, not Unknown.
+            return enabled ? FirewallState.Allowed : FirewallState.Missing;
         }
         catch (Exception)
         {

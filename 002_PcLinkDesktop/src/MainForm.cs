@@ -187,7 +187,7 @@ internal sealed class MainForm : Form
         // history's own minimum scaled to the current DPI. For example, at 144 DPI the history
         // minimum is 130 × 144 / 96 = 195 pixels.
         int minimum = rows.Take(rows.Length - 1).Sum() + _root.Padding.Vertical
-            + (int)Math.Round(MinHistoryHeight * DeviceDpi / 96f);
+            + (int)Math.Round(MinHistoryHeight * Theme.Scale(this));
         // Only assign on change, because setting AutoScrollMinSize triggers another layout, and
         // that layout calls back into this method.
         if (_root.AutoScrollMinSize.Height != minimum)
@@ -307,7 +307,7 @@ internal sealed class MainForm : Form
         section.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         section.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
 
-        var label = new SectionLabel("送り先", "", minTextWidth: 0) { Margin = new Padding(0, 0, 0, 8) };
+        var label = new SectionLabel("送り先", "", width: 0) { Margin = new Padding(0, 0, 0, 8) };
         section.Controls.Add(label, 0, 0);
         section.SetColumnSpan(label, 2);
 
@@ -414,11 +414,11 @@ internal sealed class MainForm : Form
             status.Set("待機中", Tone.Muted);
         }
         card.Controls.Add(ProgressBlock(
-            new SectionLabel("↑ 送信", "", minTextWidth: 64) { Tone = Tone.Send },
+            new SectionLabel("↑ 送信", "", width: 64) { Tone = Tone.Send },
             _sendBar, _cancelButton, _sendText), 0, 0);
         card.Controls.Add(new Separator { Dock = DockStyle.Fill, Margin = Padding.Empty }, 0, 1);
         card.Controls.Add(ProgressBlock(
-            new SectionLabel("↓ 受信", "", minTextWidth: 64) { Tone = Tone.Receive },
+            new SectionLabel("↓ 受信", "", width: 64) { Tone = Tone.Receive },
             _recvBar, button: null, _recvText), 0, 2);
         return card;
     }
@@ -472,7 +472,7 @@ internal sealed class MainForm : Form
         };
         card.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
 
-        card.Controls.Add(new SectionLabel("受け取り設定", "", minTextWidth: 0)
+        card.Controls.Add(new SectionLabel("受け取り設定", "", width: 0)
         {
             Margin = new Padding(8, 0, 8, 10),
         }, 0, 0);
@@ -526,7 +526,7 @@ internal sealed class MainForm : Form
         };
         section.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         section.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-        section.Controls.Add(new SectionLabel("履歴", "ダブルクリックで保存場所を開く", minTextWidth: 0)
+        section.Controls.Add(new SectionLabel("履歴", "ダブルクリックで保存場所を開く", width: 0)
         {
             Margin = new Padding(0, 0, 0, 8),
         }, 0, 0);
@@ -635,7 +635,7 @@ internal sealed class MainForm : Form
             // logged, and the network is started anyway.
             var state = await Task.Run(Firewall.Check);
             ShowFirewallState(state);
-            if (state is FirewallState.Blocked or FirewallState.ProgramMissing
+            if (state is FirewallState.Blocked or FirewallState.Missing
                 && MessageBox.Show(this,
                     "相手のPCからファイルを受け取るには、最初に1回だけ Windows ファイアウォールの許可が必要です。\n\n" +
                     "「はい」を押すと、管理者として実行してよいかの確認画面が表示されます。",
@@ -748,7 +748,7 @@ internal sealed class MainForm : Form
 
     private void ShowFirewallState(FirewallState state)
     {
-        _fwBanner.Visible = state is FirewallState.Blocked or FirewallState.ProgramMissing;
+        _fwBanner.Visible = state is FirewallState.Blocked or FirewallState.Missing;
         _fwText.Text = state switch
         {
             FirewallState.Blocked =>
@@ -857,8 +857,8 @@ internal sealed class MainForm : Form
             Guid.NewGuid(),
             $"{endPoint.Address}（手動）",
             port,
-            IsUsb4: false,
-            Manual: true,
+            LinkOnly: false,
+            IsManual: true,
             [new PeerEndpoint(endPoint.Address, local?.Address, local?.Kind ?? NetworkInfo.GuessKind(endPoint.Address), DateTime.UtcNow)],
             Version: 0);
         // Adding the same address again replaces the earlier manual entry instead of listing it
@@ -1411,7 +1411,7 @@ internal sealed class MainForm : Form
                 _recvText.Set($"← {label} {SizePair(p.BytesDone, p.TotalBytes)} · {ByteFormat.Speed(speed)}{Remaining(p, speed)}", Tone.Receive);
                 break;
             case ReceiveState.Completed:
-            case ReceiveState.PartiallySaved:
+            case ReceiveState.CompletedWithErrors:
             {
                 // If the session was not tracked, the rate is left blank instead of showing a
                 // made-up speed.
@@ -1451,9 +1451,9 @@ internal sealed class MainForm : Form
                 }
                 break;
             }
-            case ReceiveState.Cancelled:
+            case ReceiveState.Failed:
             {
-                // Cancelled and finished sessions remove their meter. The close prompt treats a
+                // Failed and finished sessions remove their meter. The close prompt treats a
                 // non-empty _receiving as busy.
                 _receiving.Remove(u.SessionId);
                 string text = $"← {u.SenderName}: 受信が途中で止まりました（{u.Message}）。受信途中のファイルは削除しました";
@@ -1462,8 +1462,8 @@ internal sealed class MainForm : Form
                 AddHistory("受信", text, HistoryKind.Error);
                 break;
             }
-            // Failed leaves any meter and the bar in place, and only updates the text and history.
-            case ReceiveState.Failed:
+            // Rejected leaves any meter and the bar in place, and only updates the text and history.
+            case ReceiveState.Rejected:
             {
                 string text = "← " + u.SenderName + ": 受け取りませんでした — " + u.Message;
                 _recvText.Set(text, Tone.Error);
@@ -1660,7 +1660,7 @@ internal sealed class MainForm : Form
     }
 
     private static IEnumerable<string> SplitLines(string text) =>
-        text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        text.Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0);
 
     /// <summary>通信の失敗を、何を確かめればよいかが分かる文にする。</summary>
     private static string ErrorText(Exception ex) => ex switch
@@ -1688,8 +1688,8 @@ internal sealed class MainForm : Form
             Guid.NewGuid(),
             "PC-B",
             47810,
-            IsUsb4: true,
-            Manual: false,
+            LinkOnly: true,
+            IsManual: false,
             [new PeerEndpoint(IPAddress.Parse("169.254.20.31"), IPAddress.Parse("169.254.10.12"), LinkKind.Usb4, DateTime.UtcNow)],
             Version: 2));
         RefreshPeers();

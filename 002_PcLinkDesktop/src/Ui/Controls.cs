@@ -115,7 +115,8 @@ internal sealed class HistoryList : RoundedPanel
             // For example, at scale 1.5 it is round(34 × 1.5) = 51 px.
             _list.ItemHeight = (int)Math.Round(34 * Theme.Scale(_list)); // 行の丈（尺で動く）
         };
-        _list.DpiChangedAfterParent += (_, _) => _list.ItemHeight = (int)Math.Round(34 * Theme.Scale(_list));
+        // Mono has no DpiChangedAfterParent; only the method that names it fails there.
+        try { WatchDpi(); } catch (MissingMethodException) { }
 
         // 列見出しは面の上端に貼る。
         _header.Dock = DockStyle.Top;
@@ -127,6 +128,10 @@ internal sealed class HistoryList : RoundedPanel
         ApplyTheme();
         Theme.Changed += ApplyTheme;
     }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void WatchDpi() =>
+        _list.DpiChangedAfterParent += (_, _) => _list.ItemHeight = (int)Math.Round(34 * Theme.Scale(_list));
 
     /// <summary>行がダブルクリックされたときに発火します。</summary>
     public event Action<HistoryEntry>? EntryActivated;

@@ -59,6 +59,12 @@ internal static class NativeText
             DeleteDC(dc);
         }
 
+        return FromFamily(font);
+    }
+
+    /// <summary>The family's cell ascent and descent scaled to the font size.</summary>
+    public static (int Ascent, int Descent) FromFamily(Font font)
+    {
         // Fallback: scale the family's design units to the font size, e.g. size 12, ascent 1854 of
         // 2048 em units gives round(10.86) = 11.
         var cells = font.FontFamily.GetEmHeight(font.Style);
