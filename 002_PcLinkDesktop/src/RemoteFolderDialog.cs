@@ -187,7 +187,7 @@ internal sealed class RemoteFolderDialog : Form
 
     private void SetBusy(bool busy, string text, bool error = false)
     {
-        _upButton.Enabled = !busy;
+        _upButton.Enabled = !busy && _folder.Length > 0;
         _newButton.Enabled = !busy;
         _chooseButton.Enabled = !busy;
         _list.Enabled = !busy;
