@@ -6,8 +6,8 @@ using System.Text.Json.Serialization;
 namespace PcLink.Core;
 
 /// <summary>
-/// One <b>endpoint</b> is a way to reach a peer: a remote address plus the local interface it was
-/// heard on. A peer has several of them at once — that is the whole point: when the operator sits
+/// One <b>endpoint</b> is a way to reach a peer: a remote address plus our local address on its
+/// subnet. A peer has several of them at once — that is the whole point: when the operator sits
 /// the two machines side by side, the direct Ethernet cable shows up as a second endpoint and the
 /// link is preferred for everything.
 /// </summary>
@@ -170,8 +170,8 @@ public sealed class PeerDiscovery : IDisposable
 
     public void Start()
     {
-        // Read before the receive loop starts, so the first packets can already be matched to an
-        // interface.
+        // Read before the receive loop starts, so the first packets can already be matched to a
+        // local address.
         _locals = NetworkInfo.GetLocalIPv4();
 
         var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);

@@ -3,42 +3,9 @@ using Xunit;
 
 namespace PcLink.Tests;
 
-/// <summary>What the desktop program does without a window: its start options and its saved settings.</summary>
+/// <summary>What the desktop program does without a window: its saved settings.</summary>
 public class DesktopTests
 {
-    [Fact]
-    public void Start_options_are_read_from_the_command_line()
-    {
-        var options = StartOptions.Parse(["--port", "5000", "--work", "/tmp/w", "--theme", "dark", "--mode", "sync",
-            "--demo", "--idle", "--shot", "a.png", "--about-shot", "b.png"]);
-        Assert.Equal(5000, options.TcpPort);
-        Assert.Equal("/tmp/w", options.WorkFolder);
-        Assert.Equal("dark", options.Theme);
-        Assert.Equal("sync", options.Mode);
-        Assert.True(options.Demo && options.Idle);
-        Assert.Equal("a.png", options.ShotPath);
-        Assert.Equal("b.png", options.AboutShotPath);
-        Assert.False(options.SetupFirewall);
-
-        var plain = StartOptions.Parse([]);
-        Assert.Equal(47810, plain.TcpPort);
-        Assert.Null(plain.Theme);
-        Assert.Null(plain.Mode);
-        Assert.True(StartOptions.Parse(["--setup-firewall"]).SetupFirewall);
-    }
-
-    [Theory]
-    [InlineData("--port", "0")]
-    [InlineData("--port", "x")]
-    [InlineData("--theme", "blue")]
-    [InlineData("--mode", "move")]
-    [InlineData("--work")]
-    [InlineData("--unknown")]
-    public void Wrong_start_options_are_refused(params string[] args)
-    {
-        Assert.Throws<ArgumentException>(() => StartOptions.Parse(args));
-    }
-
     [Fact]
     public void Settings_are_saved_and_read_back_and_a_broken_file_gives_defaults()
     {

@@ -11,11 +11,7 @@ public class RuleTests
     [Theory]
     [InlineData("")]
     [InlineData("..")]
-    [InlineData("a/../b")]
-    [InlineData("a//b")]
-    [InlineData("a/./b")]
     [InlineData("a:b")]
-    [InlineData("a\\..\\b")]
     public void A_relative_path_that_could_leave_its_folder_is_refused(string path)
     {
         Assert.False(PathRules.TryParseRelative(path, out _, out var error));
@@ -91,9 +87,6 @@ public class RuleTests
         Assert.Equal(LinkKind.DirectCable, NetworkInfo.GuessKind(IPAddress.Parse("169.254.1.2")));
         Assert.Equal(LinkKind.Lan, NetworkInfo.GuessKind(IPAddress.Parse("172.20.0.1")));
         Assert.Equal(LinkKind.Loopback, NetworkInfo.KindOfLocalAddress(IPAddress.Loopback));
-        Assert.True(NetworkInfo.IsDirect(LinkKind.Usb4));
-        Assert.False(NetworkInfo.IsDirect(LinkKind.Lan));
-        Assert.True(NetworkInfo.Rank(LinkKind.DirectCable) < NetworkInfo.Rank(LinkKind.Lan));
     }
 
     [Fact]

@@ -173,7 +173,7 @@ internal sealed class SegmentedSwitch : PaintedControl
 
             // The selected label is bold and blue; the width measurement already assumed bold.
             Theme.DrawText(g, _options[i], TextFont(on), on ? Theme.BlueText : Theme.TextSoft,
-                cellRectangle);
+                cellRectangle, true);
         }
     }
 }
