@@ -35,21 +35,9 @@ internal sealed class AboutDialog : Form
         // Layout stays suspended while the controls are added. ResumeLayout(false) followed by a
         // single PerformLayout then lays out everything in one pass.
         SuspendLayout();
-        AutoScaleDimensions = new SizeF(96F, 96F);
-        AutoScaleMode = AutoScaleMode.Dpi;
-        Font = new Font(Theme.UiFamily, 9.75F);
-        Text = "バージョン情報";
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        StartPosition = FormStartPosition.CenterParent;
-        MinimizeBox = false;
-        MaximizeBox = false;
-        ShowInTaskbar = false;
-        ShowIcon = false;
+        Theme.StyleDialog(this, "バージョン情報", new Padding(24, 22, 24, 20));
         AutoSize = true;
         AutoSizeMode = AutoSizeMode.GrowAndShrink;
-        Padding = new Padding(24, 22, 24, 20);
-        BackColor = Theme.Window;
-        ForeColor = Theme.Text;
 
         var column = new TableLayoutPanel { ColumnCount = 1, AutoSize = true,
             AutoSizeMode = AutoSizeMode.GrowAndShrink, Dock = DockStyle.Fill, Margin = Padding.Empty };

@@ -10,21 +10,9 @@ internal sealed class InputDialog : Form
     private InputDialog(string title, string prompt)
     {
         SuspendLayout();
-        AutoScaleDimensions = new SizeF(96F, 96F);
-        AutoScaleMode = AutoScaleMode.Dpi;
-        Font = new Font(Theme.UiFamily, 9.75F);
-        Text = title;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        StartPosition = FormStartPosition.CenterParent;
-        MinimizeBox = false;
-        MaximizeBox = false;
-        ShowInTaskbar = false;
-        ShowIcon = false;
+        Theme.StyleDialog(this, title, new Padding(20, 18, 20, 16));
         AutoSize = true;
         AutoSizeMode = AutoSizeMode.GrowAndShrink;
-        Padding = new Padding(20, 18, 20, 16);
-        BackColor = Theme.Window;
-        ForeColor = Theme.Text;
 
         var column = new TableLayoutPanel { ColumnCount = 1, AutoSize = true,
             AutoSizeMode = AutoSizeMode.GrowAndShrink, Dock = DockStyle.Fill, Margin = Padding.Empty };

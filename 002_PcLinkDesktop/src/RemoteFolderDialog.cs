@@ -31,20 +31,8 @@ internal sealed class RemoteFolderDialog : Form
         _folder = current;
 
         SuspendLayout();
-        AutoScaleDimensions = new SizeF(96F, 96F);
-        AutoScaleMode = AutoScaleMode.Dpi;
-        Font = new Font(Theme.UiFamily, 9.75F);
-        Text = "相手PCの保存先 — " + peerName;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        StartPosition = FormStartPosition.CenterParent;
-        MinimizeBox = false;
-        MaximizeBox = false;
-        ShowInTaskbar = false;
-        ShowIcon = false;
+        Theme.StyleDialog(this, "相手PCの保存先 — " + peerName, new Padding(20, 18, 20, 16));
         ClientSize = new Size(560, 440);
-        Padding = new Padding(20, 18, 20, 16);
-        BackColor = Theme.Window;
-        ForeColor = Theme.Text;
 
         var column = new TableLayoutPanel { ColumnCount = 2, Dock = DockStyle.Fill, Margin = Padding.Empty };
         column.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
