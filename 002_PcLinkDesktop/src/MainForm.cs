@@ -779,6 +779,11 @@ internal sealed class MainForm : Form
                 AddHistory("設定", "ファイアウォールの設定を確認できませんでした", HistoryKind.Error);
             }
         }
+        catch (Exception ex)
+        {
+            // The banner button's handler is async void, so an error must end here.
+            AddHistory("設定", "ファイアウォールの設定に失敗しました: " + ex.Message, HistoryKind.Error);
+        }
         finally
         {
             _fwButton.Enabled = true;
