@@ -73,6 +73,11 @@ internal sealed class PeerPicker : PaintedControl
         ShowMenu();
     }
 
+    // Claim Up and Down instead of letting the parent move focus between siblings, so they step
+    // through the choices.
+    protected override bool IsInputKey(WinForms.Keys keyData) =>
+        keyData is WinForms.Keys.Up or WinForms.Keys.Down || base.IsInputKey(keyData);
+
     protected override void OnKeyDown(WinForms.KeyEventArgs e)
     {
         base.OnKeyDown(e);
