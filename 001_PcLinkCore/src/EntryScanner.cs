@@ -26,6 +26,10 @@ public static class EntryScanner
             {
                 entries.Add(FileEntry(new FileInfo(full), relative));
             }
+            else if (Directory.Exists(full) && new DirectoryInfo(full).Attributes.HasFlag(FileAttributes.ReparsePoint))
+            {
+                skipped.Add(full + "（リンク・ジャンクションのフォルダは対象外）");
+            }
             else if (Directory.Exists(full))
             {
                 AddDirectory(new DirectoryInfo(full), relative, entries, skipped, ct);
